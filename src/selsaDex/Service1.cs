@@ -204,13 +204,8 @@ namespace selsaDex
                             }
                         }
                         catch { }
-                        ucOsdEvent.WaitOne();
-                        continue;
-                        
                     }
 
-                    // This is never reached with an empty string, because the check above already
-                    // continues the loop.
                     if (receiveMsg == "") receiveMsg = "disconnect";
                     String[] splitCommand = receiveMsg.Split('=');
                     String respondMsg = "unsupported";

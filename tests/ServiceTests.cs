@@ -5,6 +5,10 @@ using System.Text;
 using System.Threading;
 using Xunit;
 
+// ReceiveMsg gives a client 1 s for each command, so the tests run one at a time to keep that
+// window clear of other tests' work.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace selsaDex.Tests
 {
     /// <summary>

@@ -82,7 +82,7 @@ namespace ucsim
 
         /// <summary>
         /// Parses header, length, command plus data and checksum, and answers each frame whose sum
-        /// matches.
+        /// matches. count is -2 while hunting for a header and -1 while waiting for the length.
         /// </summary>
         static void ServeFrames()
         {

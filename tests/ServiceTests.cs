@@ -98,7 +98,13 @@ namespace selsaDex.Tests
         public void OsdNotifyGetsTheFirstChangeAfterAClientDropped()
         {
             new TcpClient("127.0.0.1", 50000).Close();
-            Thread.Sleep(500);
+            // One more drops while it waits on osdnotify.
+            using (TcpClient waiter = new TcpClient("127.0.0.1", 50000))
+            {
+                waiter.GetStream().Write(Encoding.Default.GetBytes("osdnotify"), 0, "osdnotify".Length);
+                Thread.Sleep(300);
+            }
+            Thread.Sleep(1000);
             using (TcpClient client = new TcpClient("127.0.0.1", 50000))
             {
                 NetworkStream stream = client.GetStream();

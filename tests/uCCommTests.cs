@@ -17,6 +17,9 @@ namespace selsaDex.Tests
                 Thread.Sleep(200);
                 Assert.Equal(new byte[] { 0x45, 0x12, 90 }, new[] { uc.ucFirmwareVersion, uc.uccvFirmwareVersion, uc.lcdBrightness });
                 uc.Close();
+                // After Close, a second Close and a late command do nothing.
+                uc.Close();
+                uc.sendCommand(uCComm.ucCommand.CMD_GET_UC_VERSION, 0);
             }
         }
 

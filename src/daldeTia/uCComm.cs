@@ -120,9 +120,11 @@ namespace daldeTia
 
         public void Close()
         {
-            // Close is a no-op if Open never succeeded, so it can run on a failed start.
+            // Close is a no-op if Open never succeeded or Close already ran, so a failed start or a
+            // second call does nothing.
             if (opened)
             {
+                opened = false;
                 thisLock = null;
                 if (spFromuC.IsOpen) spFromuC.Close();
                 spFromuC.Dispose();

@@ -16,8 +16,7 @@ namespace selsaDex
 {
     /// <summary>
     /// Appends timestamped UTF-16 lines. With no path set, the log goes under the current directory
-    /// as year\month\date.txt. That path is fixed on first use, so later days keep writing to the
-    /// same file.
+    /// as year\month\date.txt, for the day of each write.
     /// </summary>
     internal class Logger
     {
@@ -44,15 +43,16 @@ namespace selsaDex
 
         public void LogEvent(string message)
         {
-            if (string.IsNullOrEmpty(LogPath))
+            string path = LogPath;
+            if (string.IsNullOrEmpty(path))
             {
-                // Example: a first write at 2:00 on a day in March goes to
+                // Example: a write at 2:00 on a day in March goes to
                 // <cwd>\<year>\03\<year>-03-<day>.txt.
-                LogPath = string.Format("{0}\\{1:yyyy}\\{1:MM}\\{1:yyyy-MM-dd}.txt",
+                path = string.Format("{0}\\{1:yyyy}\\{1:MM}\\{1:yyyy-MM-dd}.txt",
                     Directory.GetCurrentDirectory(), DateTime.Now);
             }
 
-            var fi = new FileInfo(LogPath);
+            var fi = new FileInfo(path);
             if (!fi.Directory.Exists)
             {
                 fi.Directory.Create();
@@ -60,7 +60,7 @@ namespace selsaDex
 
             var log = string.Format("{0:yyyy/MM/dd HH:mm:ss} {1}", DateTime.Now, message) + Environment.NewLine;
 
-            System.IO.File.AppendAllText(LogPath, log, Encoding.Unicode);
+            System.IO.File.AppendAllText(path, log, Encoding.Unicode);
         }
 
         /// <summary>
@@ -218,8 +218,9 @@ namespace selsaDex
                         }
                         else if (splitCommand[0].ToLower() == "osdnotify")
                         {
-                            // wait notfiy by uc CV
-                            ucOsdEvent.WaitOne();
+                            // wait notfiy by uc CV, until the client sends or drops, so that a
+                            // dropped client's thread does not take a change meant for a live one
+                            while (!ucOsdEvent.WaitOne(500) && !tcpConn.tcpClient.Client.Poll(0, SelectMode.SelectRead)) { }
 
                             if (lcdBrChanged)
                             {
@@ -339,8 +340,8 @@ namespace selsaDex
                     break;
                 }
             }
-            // The list is also changed by the accept thread with no lock.
-            tcpConnections.Remove(tcpConn);
+            // The list is also changed by the accept thread, under the same lock.
+            lock (tcpConnections) tcpConnections.Remove(tcpConn);
             tcpConn.tcpClient.Close();
             tcpConn.tcpClient = null;
             tcpConn.tcpClientThread = null;
@@ -362,7 +363,7 @@ namespace selsaDex
                     {
                         Thread newTcpClientThread = new Thread(TcpClientHandler);
                         newTcpConn.tcpClientThread = newTcpClientThread;
-                        tcpConnections.AddLast(newTcpConn);
+                        lock (tcpConnections) tcpConnections.AddLast(newTcpConn);
                         // Client threads are background threads, so they do not keep the process
                         // alive at shutdown.
                         newTcpClientThread.IsBackground = true;
@@ -441,9 +442,8 @@ namespace selsaDex
 
         private void ucController_CommandReply(object sender, EventArgs e)
         {
-            // Only replies for the query commands, up to CMD_GET_UCCV_VERSION, release a waiting
-            // client. A set-brightness reply is filtered out here, so set requests end through
-            // their own 10 s wait.
+            // Only command replies, up to CMD_GET_UCCV_VERSION, release a waiting client. That
+            // takes in the set-brightness reply, which ends a set request's 10 s wait.
             daldeTia.uCComm.ucCommand command = (daldeTia.uCComm.ucCommand)ucController.ucCurrCmd;
             if (command > daldeTia.uCComm.ucCommand.CMD_GET_UCCV_VERSION) return;
             ucEvent.Set();

@@ -21,9 +21,11 @@ namespace seltaDor
             // despite the Automatic start type.
             this.AfterInstall += new InstallEventHandler((sender, e) =>
             {
-                var controller = new System.ServiceProcess.ServiceController(serviceInstaller1.ServiceName);
-                if (controller != null)
-                    controller.Start();
+                using (var controller = new System.ServiceProcess.ServiceController(serviceInstaller1.ServiceName))
+                {
+                    if (controller != null)
+                        controller.Start();
+                }
             });
         }
 

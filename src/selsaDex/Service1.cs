@@ -442,8 +442,9 @@ namespace selsaDex
 
         private void ucController_CommandReply(object sender, EventArgs e)
         {
-            // Only command replies, up to CMD_GET_UCCV_VERSION, release a waiting client. That
-            // takes in the set-brightness reply, which ends a set request's 10 s wait.
+            // Only replies for the query commands, up to CMD_GET_UCCV_VERSION, release a waiting
+            // client. A set-brightness reply is filtered out here, so set requests end through
+            // their own 10 s wait.
             daldeTia.uCComm.ucCommand command = (daldeTia.uCComm.ucCommand)ucController.ucCurrCmd;
             if (command > daldeTia.uCComm.ucCommand.CMD_GET_UCCV_VERSION) return;
             ucEvent.Set();

@@ -124,8 +124,8 @@ namespace selsaDex
         byte[] ucValue;
 
         public bool lcdBrChanged;
-        private byte currBrightnesValue;
-        private byte cmosBrightnesValue;   // brightness value from cmos
+        private byte currBrightnessValue;
+        private byte cmosBrightnessValue;   // brightness value from cmos
 
         private ProcessStartInfo startInfo;
 
@@ -351,7 +351,7 @@ namespace selsaDex
         /// Runs until tcpThreadQuit is set. AcceptTcpClient blocks, so the flag is checked only
         /// after the next connection arrives.
         /// </summary>
-        private void TcpServerSevice()
+        private void TcpServerService()
         {
             while (!tcpThreadQuit)
             {
@@ -454,7 +454,7 @@ namespace selsaDex
         {
             // Keeps a copy for OnStop and flags the change for the osdnotify waiter before waking
             // it.
-            currBrightnesValue = ucController.lcdBrightness;
+            currBrightnessValue = ucController.lcdBrightness;
             lcdBrChanged = true;
             ucOsdEvent.Set();
         }
@@ -506,7 +506,7 @@ namespace selsaDex
 
                 // Starting the tcp thread
                 tcpThreadQuit = false;
-                tcpThread = new Thread(TcpServerSevice);
+                tcpThread = new Thread(TcpServerService);
                 tcpThread.IsBackground = true;
                 tcpThread.Start();
 
@@ -544,7 +544,7 @@ namespace selsaDex
             {
                 errorEventLog.WriteEntry(e.ToString());
             }
-            cmosBrightnesValue = currBrightnesValue;
+            cmosBrightnessValue = currBrightnessValue;
         }
 
         protected override void Dispose(bool disposing)
@@ -634,7 +634,7 @@ namespace selsaDex
             if ((blHspdwDataBuff[0] + blLspdwDataBuff[0]) == 0xFF) return blHspdwDataBuff[0];
             else
             {
-                SetBrightnessValFromCmos(100);
+                SetBrightnessValToCmos(100);
                 return 100;
             }
         }
@@ -643,7 +643,7 @@ namespace selsaDex
         /// Writes the value at 0x7E and its complement at 0x7F, the pair that
         /// GetBrightnessValFromCmos checks.
         /// </summary>
-        public void SetBrightnessValFromCmos(Byte blInputValue)
+        public void SetBrightnessValToCmos(Byte blInputValue)
         {
             if (!m_Init) return;
 

@@ -303,7 +303,7 @@ namespace selsaDex
                                         // anything.
                                         int brValue = Convert.ToByte(splitCommand[1]);
                                         ucController.sendCommand(uCComm.ucCommand.CMD_SET_LCD_BRIGHTNESS, brValue);
-                                        respondMsg = String.Format("set lcdbrightness = {0}", brValue.ToString());
+                                        respondMsg = String.Format("set lcdbrightness = {0}", brValue);
                                     }
                                     catch
                                     {
@@ -368,7 +368,6 @@ namespace selsaDex
                         // alive at shutdown.
                         newTcpClientThread.IsBackground = true;
                         newTcpClientThread.Start(newTcpConn);
-                        long nsc = tcpConnections.LongCount();
                     }
                 }
                 catch (Exception e)
@@ -499,7 +498,7 @@ namespace selsaDex
                 //  Starting the tcpListener
                 threadShouldStop = false;
                 // Bound to loopback only, so only local clients such as the OSD app can connect.
-                IPAddress localAddr = IPAddress.Parse("127.0.0.1");
+                IPAddress localAddr = IPAddress.Loopback;
                 IPEndPoint endPoint = new IPEndPoint(localAddr, portNumber);
                 tcpListener = new TcpListener(endPoint);
                 tcpListener.Start();
@@ -616,16 +615,16 @@ namespace selsaDex
             byte[] blLspdwDataBuff = new byte[1] { 0 };
 
             // get MSB brightness value from CMOS
-            MxSetGeneralIoVal(IO_TYPE_IOBASE, (UInt16)0x72, (UInt16)0x7E, (byte)1);
+            MxSetGeneralIoVal(IO_TYPE_IOBASE, 0x72, 0x7E, 1);
             blHspdwPortVal = System.Runtime.InteropServices.Marshal.AllocHGlobal(blHspdwDataBuff.Length);
-            MxGetGeneralIoVal(IO_TYPE_IOBASE, (UInt16)0x73, blHspdwPortVal, (byte)1);
+            MxGetGeneralIoVal(IO_TYPE_IOBASE, 0x73, blHspdwPortVal, 1);
             System.Runtime.InteropServices.Marshal.Copy(blHspdwPortVal, blHspdwDataBuff, 0, blHspdwDataBuff.Length);
             System.Runtime.InteropServices.Marshal.FreeHGlobal(blHspdwPortVal);
 
             // get LSB brightness value from CMOS
-            MxSetGeneralIoVal(IO_TYPE_IOBASE, (UInt16)0x72, (UInt16)0x7F, (byte)1);
+            MxSetGeneralIoVal(IO_TYPE_IOBASE, 0x72, 0x7F, 1);
             blHspdwPortVal = System.Runtime.InteropServices.Marshal.AllocHGlobal(blLspdwDataBuff.Length);
-            MxGetGeneralIoVal(IO_TYPE_IOBASE, (UInt16)0x73, blHspdwPortVal, (byte)1);
+            MxGetGeneralIoVal(IO_TYPE_IOBASE, 0x73, blHspdwPortVal, 1);
             System.Runtime.InteropServices.Marshal.Copy(blHspdwPortVal, blLspdwDataBuff, 0, blLspdwDataBuff.Length);
             System.Runtime.InteropServices.Marshal.FreeHGlobal(blHspdwPortVal);
 
@@ -647,11 +646,11 @@ namespace selsaDex
         {
             if (!m_Init) return;
 
-            MxSetGeneralIoVal(IO_TYPE_IOBASE, (UInt16)0x72, (UInt16)0x7E, (byte)1);
-            MxSetGeneralIoVal(IO_TYPE_IOBASE, (UInt16)0x73, (UInt32)Convert.ToUInt32(blInputValue), (byte)1);
+            MxSetGeneralIoVal(IO_TYPE_IOBASE, 0x72, 0x7E, 1);
+            MxSetGeneralIoVal(IO_TYPE_IOBASE, 0x73, blInputValue, 1);
 
-            MxSetGeneralIoVal(IO_TYPE_IOBASE, (UInt16)0x72, (UInt16)0x7F, (byte)1);
-            MxSetGeneralIoVal(IO_TYPE_IOBASE, (UInt16)0x73, (UInt32)Convert.ToUInt32((byte)(~blInputValue)), (byte)1);
+            MxSetGeneralIoVal(IO_TYPE_IOBASE, 0x72, 0x7F, 1);
+            MxSetGeneralIoVal(IO_TYPE_IOBASE, 0x73, (byte)~blInputValue, 1);
         }
     }
 }

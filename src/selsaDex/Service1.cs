@@ -610,23 +610,23 @@ namespace selsaDex
         {
             if (!m_Init) return 0;
 
-            IntPtr blHspdwPortVal = IntPtr.Zero;
+            IntPtr pdwPortVal = IntPtr.Zero;
             byte[] blHspdwDataBuff = new byte[1] { 0 };
             byte[] blLspdwDataBuff = new byte[1] { 0 };
 
             // get MSB brightness value from CMOS
             MxSetGeneralIoVal(IO_TYPE_IOBASE, 0x72, 0x7E, 1);
-            blHspdwPortVal = System.Runtime.InteropServices.Marshal.AllocHGlobal(blHspdwDataBuff.Length);
-            MxGetGeneralIoVal(IO_TYPE_IOBASE, 0x73, blHspdwPortVal, 1);
-            System.Runtime.InteropServices.Marshal.Copy(blHspdwPortVal, blHspdwDataBuff, 0, blHspdwDataBuff.Length);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(blHspdwPortVal);
+            pdwPortVal = System.Runtime.InteropServices.Marshal.AllocHGlobal(blHspdwDataBuff.Length);
+            MxGetGeneralIoVal(IO_TYPE_IOBASE, 0x73, pdwPortVal, 1);
+            System.Runtime.InteropServices.Marshal.Copy(pdwPortVal, blHspdwDataBuff, 0, blHspdwDataBuff.Length);
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(pdwPortVal);
 
             // get LSB brightness value from CMOS
             MxSetGeneralIoVal(IO_TYPE_IOBASE, 0x72, 0x7F, 1);
-            blHspdwPortVal = System.Runtime.InteropServices.Marshal.AllocHGlobal(blLspdwDataBuff.Length);
-            MxGetGeneralIoVal(IO_TYPE_IOBASE, 0x73, blHspdwPortVal, 1);
-            System.Runtime.InteropServices.Marshal.Copy(blHspdwPortVal, blLspdwDataBuff, 0, blLspdwDataBuff.Length);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(blHspdwPortVal);
+            pdwPortVal = System.Runtime.InteropServices.Marshal.AllocHGlobal(blLspdwDataBuff.Length);
+            MxGetGeneralIoVal(IO_TYPE_IOBASE, 0x73, pdwPortVal, 1);
+            System.Runtime.InteropServices.Marshal.Copy(pdwPortVal, blLspdwDataBuff, 0, blLspdwDataBuff.Length);
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(pdwPortVal);
 
             // The stored pair is the value and its complement, so the two bytes sum to 0xFF. For
             // example, 100 is stored with 155. A mismatch resets the value to 100.
